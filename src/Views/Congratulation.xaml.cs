@@ -39,6 +39,7 @@ namespace VelleNia.Views
                 btn_Back.Width = 120;
                 lb_success.Content = StrResource.success;
                 lb_message.Content = StrResource.congratulationmessage;
+                btn_Close.Content = StrResource.close;
                 lb_success.Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(68, 214, 44));
             }
             else

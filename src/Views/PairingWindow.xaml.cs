@@ -55,6 +55,7 @@ namespace VelleNia.Views
             string s_upper = VelleNia.Resx.StrResource.productname ?? devName;
             s_upper = s_upper.ToUpper();
             lb_CurrentTitle.Content = s_upper;
+            btn_Back.Content = VelleNia.Resx.StrResource.back;
             if (Utility.Common.is_dummy == true)
             {
                 lb_CurrentTitle.Content = s_upper + Utility.Common.Dummy;
