@@ -89,8 +89,8 @@ namespace VelleNia.Utility
 
         private static string HexAfter(string path, string tag)
         {
-            int index = path.IndexOf(tag, StringComparison.Ordinal) + tag.Length;
-            return (index < tag.Length || index + 4 > path.Length) ? null : path.Substring(index, 4);
+            int index = path.IndexOf(tag, StringComparison.Ordinal);
+            return (index < 0 || index + tag.Length + 4 > path.Length) ? null : path.Substring(index + tag.Length, 4);
         }
     }
 }
