@@ -29,6 +29,7 @@ namespace VelleNia.Utility
                 // stays blocked.
                 while (!process.HasExited)
                     System.Threading.Thread.Sleep(100);
+                process.Dispose();
 
 
             }

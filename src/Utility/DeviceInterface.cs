@@ -78,9 +78,10 @@ namespace VelleNia.Utility
             GetFWVER(handle, 5, fwver);
             // Decodes the 20-byte buffer with the system ANSI code page. Unused bytes stay zero.
             string fwString = Encoding.Default.GetString(fwver);
-            // Keeps only the text before the first comma. If the buffer has no comma, IndexOf
-            // returns -1 and Substring throws.
-            return fwString.Substring(0, fwString.IndexOf(','));
+            // Keeps only the text before the first comma. If the buffer has no comma, the whole
+            // text is returned without its unused zero bytes.
+            int comma = fwString.IndexOf(',');
+            return comma < 0 ? fwString.TrimEnd('\0') : fwString.Substring(0, comma);
         }
 
         /// <summary>

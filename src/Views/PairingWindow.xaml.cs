@@ -83,6 +83,7 @@ namespace VelleNia.Views
             // A fresh 16-byte key is made every time page 1 is shown, so going Back to page 1
             // discards the key already written and both devices must be written again.
             UUID = Guid.NewGuid().ToByteArray();
+            bStep1 = bStep2 = bStep3 = bStep4 = false;
             UpdateUI();
             if (!_checkDevWorker.IsBusy)
             {
@@ -156,11 +157,12 @@ namespace VelleNia.Views
 
         /// <summary>
         /// The event handler is removed after the window closes so that later device notifications
-        /// no longer reach it.
+        /// no longer reach it, and the page 3 polling stops.
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
+            bStep5 = false;
             _devlistener.RemoveAll();
             _devlistener.RaiseDeviceEvent -= this.HandleDeviceListenerEvent;
         }
@@ -360,6 +362,7 @@ namespace VelleNia.Views
             else if (_onPage3)
             {
                 _onPage3 = false;
+                bStep5 = false;
                 DoPage2();
             }
             else
@@ -472,6 +475,8 @@ namespace VelleNia.Views
                 uc_step2.ImageSource = new BitmapImage(new Uri("/Images/BV2Pro_Step6.png", UriKind.Relative));
                 uc_step2.ImageScale = 0.8;
                 btn_Back.IsEnabled = true;
+                bStep6 = false;
+                isPairingTimeOut = false;
                 // Opens the dongle handle that the connection polling then uses.
                 if (OpenAirohaDevice(true)) // open dongle for check device connected event
                 {
